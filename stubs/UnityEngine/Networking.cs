@@ -75,7 +75,14 @@ namespace UnityEngine.Networking
             else
             {
                 var wave = new WaveFileReader(path);
-                (file, channels, frequency, read) = (wave, wave.WaveFormat.Channels, wave.WaveFormat.SampleRate, wave.ToSampleProvider().Read);
+                // An extensible header (as for 24- or 32-bit files) is read by the plain format it stands
+                // for: its sub-format's tag, 3 for float, else integer PCM.
+                WaveFormat format = wave.WaveFormat;
+                WaveStream pcm = format is WaveFormatExtraData extra && format.Encoding == WaveFormatEncoding.Extensible
+                    ? new RawSourceWaveStream(wave, BitConverter.ToUInt16(extra.ExtraData, 6) == 3
+                        ? WaveFormat.CreateIeeeFloatWaveFormat(format.SampleRate, format.Channels)
+                        : new WaveFormat(format.SampleRate, format.BitsPerSample, format.Channels)) : wave;
+                (file, channels, frequency, read) = (wave, wave.WaveFormat.Channels, wave.WaveFormat.SampleRate, pcm.ToSampleProvider().Read);
             }
             using (file)
             {
