@@ -52,9 +52,10 @@ public class JobTests
     public void VolumeAbove100PlaysALouderCopyAndDefaultPlaysTheGamesAtTheSlotsVolume()
     {
         Game.Make();
-        Game.Wav("HitSounds/pop", 0.5f);
+        Game.Wav("HitSounds/pop", 0.8f);
         Game.Config("[Sounds]\nHit Sound = pop\nHit Sound Volume = 150\nKill Sound Volume = 50\n");
-        Assert.Equal(new[] { "CombatSounds plays pop (louder) at 1 (peak 0.75)", "Weapon plays death at 0.4 (peak 0)" },
+        // 0.8 at 150 is 1.2, clamped to 1.
+        Assert.Equal(new[] { "CombatSounds plays pop (louder) at 1 (peak 1)", "Weapon plays death at 0.4 (peak 0)" },
             Game.Run("", "hit kill"));
     }
 
@@ -75,6 +76,7 @@ public class JobTests
         {
             "Weapon plays shot at 0.4 (peak 0)", "Melee Weapon plays shot at 0.4 (peak 0)", "Casing plays casing at 0.5 (peak 0)",
             "Weapon plays shot at 0.8 (peak 0)", "Melee Weapon plays shot at 0.8 (peak 0)",
-        }, Game.Run("", "shoot casing", "set Guns/Gun Sound Volume = 100", "shoot"));
+            "Weapon plays shot at 0.2 (peak 0)", "Melee Weapon plays shot at 0.2 (peak 0)",
+        }, Game.Run("", "shoot casing", "set Guns/Gun Sound Volume = 100", "shoot", "set Guns/Gun Sound Volume = 25", "scene", "shoot"));
     }
 }
