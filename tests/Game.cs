@@ -52,9 +52,8 @@ static class Game
         writer.WriteSamples(Enumerable.Repeat(amplitude, 441).ToArray(), 0, 441);
     }
 
-    public static void Config(string text) =>
-        File.WriteAllText(Path.Combine(Root, "BepInEx", "config", CombatSounds.CombatSoundsPlugin.Guid + ".cfg"), text);
-
-    public static string Config() =>
-        File.ReadAllText(Path.Combine(Root, "BepInEx", "config", CombatSounds.CombatSoundsPlugin.Guid + ".cfg"));
+    // The plug-in's .cfg file, written before a run or read after it.
+    static string ConfigFile => Path.Combine(Root, "BepInEx", "config", CombatSounds.CombatSoundsPlugin.Guid + ".cfg");
+    public static void Config(string text) => File.WriteAllText(ConfigFile, text);
+    public static string Config() => File.ReadAllText(ConfigFile);
 }

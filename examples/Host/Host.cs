@@ -29,7 +29,6 @@ public static class Host
     {
         Paths.SetGameRoot(gameFolder);
         Directory.CreateDirectory(Paths.PluginPath);
-        Plugins.Clear();
         foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
             foreach (Type type in Assembly.LoadFrom(dll).GetTypes())
             {
