@@ -339,10 +339,10 @@ namespace CombatSounds
         {
             // Matches ignoring case and stores the list's own spelling, so "POP" sets "pop", a
             // value the list accepts.
-            foreach (object value in ((AcceptableValueList<string>)_choice.Description.AcceptableValues).AcceptableValues)
-                if (string.Equals((string)value, sound, StringComparison.OrdinalIgnoreCase))
+            foreach (string value in ((AcceptableValueList<string>)_choice.Description.AcceptableValues).AcceptableValues)
+                if (string.Equals(value, sound, StringComparison.OrdinalIgnoreCase))
                 {
-                    _choice.Value = (string)value;
+                    _choice.Value = value;
                     return;
                 }
         }
