@@ -221,7 +221,7 @@ namespace CombatSounds
         /// </summary>
         float _nextPreview;
         // What a preview plays when no sound is loaded: the game's own.
-        AudioClip _gameA, _gameB;
+        AudioClip _gameClip, _gameLayer;
 
         internal SoundSlot(ConfigFile config, SoundKind kind, string name, string folder, string description)
         {
@@ -298,7 +298,7 @@ namespace CombatSounds
             if (_none) return;
             // The game's clips are looked up once from the loaded Weapon objects and cached; if
             // none is found the search runs again on the next preview.
-            if (_gameA == null)
+            if (_gameClip == null)
                 foreach (Weapon w in Resources.FindObjectsOfTypeAll<Weapon>())
                 {
                     // Melee kill takes its clip only from melee weapons, the other slots only from
@@ -306,11 +306,11 @@ namespace CombatSounds
                     if (w == null || (_kind == SoundKind.MeleeKill) != (w is MeleeWeapon)) continue;
                     // Head hit layers the body hit clip under the head hit clip, as the game plays
                     // both for a headshot; both kill slots use the death clip.
-                    _gameA = _kind == SoundKind.HeadHit ? w.headHitClip : _kind == SoundKind.Hit ? w.bodyHitClip : w.deathClip;
-                    _gameB = _kind == SoundKind.HeadHit ? w.bodyHitClip : null;
-                    if (_gameA != null) break;
+                    _gameClip = _kind == SoundKind.HeadHit ? w.headHitClip : _kind == SoundKind.Hit ? w.bodyHitClip : w.deathClip;
+                    _gameLayer = _kind == SoundKind.HeadHit ? w.bodyHitClip : null;
+                    if (_gameClip != null) break;
                 }
-            AudioClip clip = _gameA, layer = _gameB;
+            AudioClip clip = _gameClip, layer = _gameLayer;
             if (clip == null) return;
             if (_source == null) _source = NewSource();
             // Capped at 1, so a preview of the game's sound above 100 plays at 100, with no
