@@ -605,7 +605,7 @@ namespace CombatSounds
             {
                 // The mod's sound plays from the counter postfixes, or None stays silent, so the
                 // game's is skipped.
-                if (slot.ReplacesGameSound) { return false; }
+                if (slot.ReplacesGameSound) return false;
                 // PlayGame's true means the sound was handled at the slot's volume.
                 return !slot.PlayGame(__instance != null ? __instance.audio : null, clip);
             }
@@ -616,7 +616,7 @@ namespace CombatSounds
         static int _headLayerFrame = -1;
 
         // Set when a melee weapon plays its death sound, so the kill that follows uses the melee kill slot.
-        private static int _meleeKillFrame = -1;
+        static int _meleeKillFrame = -1;
     }
 
     // Gun Sound Volume: each weapon's and ejected casing's audio source is scaled once as it's made, and the
